@@ -12,7 +12,8 @@ if ! mariadb -e 'USE pg' 2>/dev/null; then
   mariadb pg < db/schema.sql
 fi
 pkill -f fastcgi-mono-server4 || true
-[ -f log/nginx.pid ] && kill "$(cat log/nginx.pid)" 2>/dev/null || true
+pkill -x nginx || true
+while pgrep -f fastcgi-mono-server4 >/dev/null || pgrep -x nginx >/dev/null; do sleep 0.2; done
 nohup fastcgi-mono-server4 /applications=/:"$PWD/src" /socket=tcp:127.0.0.1:$FCGI_PORT > log/fastcgi.log 2>&1 &
 sed "s|@PORT@|$PORT|; s|@FCGI_PORT@|$FCGI_PORT|; s|@ROOT@|$PWD|g" nginx.conf > log/nginx.conf
 nginx -c "$PWD/log/nginx.conf"
