@@ -7,14 +7,14 @@ namespace FT
     public static class LogWriter
     {
         private static readonly object fileLock = new object();
+        private static readonly string strFolder = Directory.CreateDirectory(
+            Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["LogPath"])).FullName;
 
         // Appends "time | file | method | message" to <LogPath>/<module>.log; LogPath is set in Web.config.
         public static void WriteLog(string strFileName, string strMethodName, string strMessage, string strModule)
         {
-            string strFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, ConfigurationManager.AppSettings["LogPath"]);
             lock (fileLock)
             {
-                Directory.CreateDirectory(strFolder);
                 File.AppendAllText(Path.Combine(strFolder, strModule + ".log"),
                     DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " | " + strFileName + " | " + strMethodName + " | " + strMessage + Environment.NewLine);
             }
