@@ -87,9 +87,12 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
             // Initialize the keyed hash object using the secret key as the key
             byte[] keyByte = new UTF8Encoding().GetBytes(Key);
             byte[] messageBytes = new UTF8Encoding().GetBytes(text);
-            HMACSHA256 hmacsha256 = new HMACSHA256(keyByte);
-            // Compute the hash of the input text
-            byte[] hashValue = hmacsha256.ComputeHash(messageBytes);
+            byte[] hashValue;
+            using (HMACSHA256 hmacsha256 = new HMACSHA256(keyByte))
+            {
+                // Compute the hash of the input text
+                hashValue = hmacsha256.ComputeHash(messageBytes);
+            }
             // Format as hexadecimal string
             foreach (byte x in hashValue)
             {
