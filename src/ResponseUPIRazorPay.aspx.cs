@@ -140,6 +140,7 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
         catch (Exception ex)
         {
             FT.PG.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "GetRazorpayRequest", ex.ToString());
+            throw;
         }
         FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "ResponseQuery: " + strResponseQuery, "PG");
         return strResponseQuery;
@@ -166,8 +167,8 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
             string[] strString = null;
             string strOrderID = string.Empty;
             strOrderID = GetRazorpayRequest(Convert.ToString(PayObj.order_id));
-            // An empty query means no stored request was found, the lookup failed, or both result
-            // tables had rows. Nothing is passed on to bank-response processing in that case.
+            // An empty query means no stored request was found, or both result tables had rows.
+            // Nothing is passed on to bank-response processing in that case.
             if (strOrderID.Length > 0)
             {
                 // The stored request is pipe-delimited. Indexes up to 15 are read below, so it
@@ -218,6 +219,8 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
         catch (Exception ex)
         {
             FT.PG.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", ex.ToString());
+            // A database failure answers 500, so that Razorpay sends the webhook again.
+            if (ex is System.Data.Common.DbException) Response.StatusCode = 500;
         }
     }
 }

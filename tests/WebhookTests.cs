@@ -105,6 +105,35 @@ public class WebhookTests
     }
 
     [Fact]
+    public void DatabaseFailureAnswersAnErrorSoRazorpaySendsTheWebhookAgain()
+    {
+        string lookupFails = StoreOrder();
+        Execute("RENAME TABLE PGRazorpayRequest TO PGRazorpayRequestAway");
+        try { Assert.Throws<HttpRequestException>(() => Send(lookupFails, "captured")); }
+        finally { Execute("RENAME TABLE PGRazorpayRequestAway TO PGRazorpayRequest"); }
+        Assert.Empty(Recorded(lookupFails));
+        Send(lookupFails, "captured");
+        Assert.Single(Recorded(lookupFails));
+
+        string saveFails = StoreOrder();
+        Execute("ALTER TABLE PGBankResponse ADD CONSTRAINT away CHECK (sTxnRefNo <> '" + saveFails + "')");
+        try { Assert.Throws<HttpRequestException>(() => Send(saveFails, "captured")); }
+        finally { Execute("ALTER TABLE PGBankResponse DROP CONSTRAINT away"); }
+        Send(saveFails, "captured");
+        Assert.Single(Recorded(saveFails));
+    }
+
+    static void Execute(string sql)
+    {
+        using (var connection = new MySqlConnection(ConnectionString))
+        using (var command = new MySqlCommand(sql, connection))
+        {
+            connection.Open();
+            command.ExecuteNonQuery();
+        }
+    }
+
+    [Fact]
     public void GetHashSha256GivesLowercaseHexHmac()
     {
         // printf '%s' '{"payload":{"payment":{}}}' | openssl dgst -sha256 -hmac RAZORPAY_WEBHOOK_SECRET
