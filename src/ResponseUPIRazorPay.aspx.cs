@@ -111,7 +111,7 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
     }
     public string GetRazorpayRequest(string strOrderID)
     {
-        string strResponseQuery = string.Empty;
+        string strRequestQuery = string.Empty;
         try
         {
             FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "strOrderID: " + strOrderID + "PG_CONN_STRING: " + GenericConfigManager.PG_CONN_STRING, "PG");
@@ -125,16 +125,16 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
             {
                 if (ds.Tables[0].Rows.Count > 0 && ds.Tables[1].Rows.Count > 0)
                 {
-                    strResponseQuery = string.Empty;
+                    strRequestQuery = string.Empty;
                 }
                 else if (ds.Tables[0].Rows.Count > 0)
                 {
-                    strResponseQuery = Convert.ToString(ds.Tables[0].Rows[0]["sRequestQuery"]);
+                    strRequestQuery = Convert.ToString(ds.Tables[0].Rows[0]["sRequestQuery"]);
                 }
             }
             else if (ds.Tables[0].Rows.Count > 0)
             {
-                strResponseQuery = Convert.ToString(ds.Tables[0].Rows[0]["sRequestQuery"]);
+                strRequestQuery = Convert.ToString(ds.Tables[0].Rows[0]["sRequestQuery"]);
             }
         }
         catch (Exception ex)
@@ -142,8 +142,8 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
             FT.PG.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "GetRazorpayRequest", ex.ToString());
             throw;
         }
-        FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "ResponseQuery: " + strResponseQuery, "PG");
-        return strResponseQuery;
+        FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "ResponseQuery: " + strRequestQuery, "PG");
+        return strRequestQuery;
     }
     public void setTransactionResponseParams(dynamic PayObj)
     {
@@ -164,31 +164,31 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
             }
             FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "Razorpay strRespMsg: " + strRespMsg, "PG");
             string strResponseQuery = string.Empty;
-            string[] strString = null;
-            string strOrderID = string.Empty;
-            strOrderID = GetRazorpayRequest(Convert.ToString(PayObj.order_id));
+            string[] strRequestFields = null;
+            string strRequestQuery = string.Empty;
+            strRequestQuery = GetRazorpayRequest(Convert.ToString(PayObj.order_id));
             // An empty query means no stored request was found, or both result tables had rows.
             // Nothing is passed on to bank-response processing in that case.
-            if (strOrderID.Length > 0)
+            if (strRequestQuery.Length > 0)
             {
                 // The stored request is pipe-delimited. Indexes up to 15 are read below, so it
                 // must split into at least 16 fields. Fewer fields throw here, the outer catch
                 // takes it, and ProcessBankResponse is never called.
-                strString = strOrderID.Split('|');
-                FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "ResponseQuery: " + strOrderID, "PG");
+                strRequestFields = strRequestQuery.Split('|');
+                FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "ResponseQuery: " + strRequestQuery, "PG");
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "Order_id: " + PayObj.order_id, "PG");
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "Amount: " + PayObj.amount, "PG");
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "Status: " + strStatus, "PG");
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "Id: " + PayObj.id, "PG");
                 NameValueCollection responseCollection = new NameValueCollection();
-                responseCollection.Add("BankRefNo", strString[15].Trim());
-                responseCollection.Add("TxnRefNo", strString[1].Trim());
-                responseCollection.Add("Amount", strString[3].Trim());
+                responseCollection.Add("BankRefNo", strRequestFields[15].Trim());
+                responseCollection.Add("TxnRefNo", strRequestFields[1].Trim());
+                responseCollection.Add("Amount", strRequestFields[3].Trim());
                 responseCollection.Add("ResponseTime", Convert.ToString(System.DateTime.Now));
                 responseCollection.Add("Status", strStatus);
                 responseCollection.Add("StatusDescription", strRespMsg);
-                responseCollection.Add("VPABuyer", strString[2].Trim());
-                responseCollection.Add("AccountNo", strString[4].Trim());
+                responseCollection.Add("VPABuyer", strRequestFields[2].Trim());
+                responseCollection.Add("AccountNo", strRequestFields[4].Trim());
                 responseCollection.Add("UPIPaymentId", Convert.ToString(PayObj.id));
                 // added for razorpay
                 try
@@ -205,7 +205,7 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
                 }
                 // Field 6 of the stored request selects the bank whose response handler processes
                 // the collection.
-                string strBankId = strString[6].Trim();
+                string strBankId = strRequestFields[6].Trim();
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "BankId: " + strBankId, "PG");
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "Collection: " + Convert.ToString(responseCollection), "PG");
                 strResponseQuery = CommonMethods.ProcessBankResponse("ResultUPIRazorPay.aspx", strBankId, responseCollection, "");
