@@ -116,8 +116,7 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
         {
             FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "strOrderID: " + strOrderID + "PG_CONN_STRING: " + GenericConfigManager.PG_CONN_STRING, "PG");
             Database db = DatabaseFactory.CreateDatabase(GenericConfigManager.PG_CONN_STRING, true);
-            DataSet ds = new DataSet();
-            ds = db.ExecuteDataSet("stp_PGGetRazorpayRequest", strOrderID);
+            DataSet ds = db.ExecuteDataSet("stp_PGGetRazorpayRequest", strOrderID);
             // Two result tables with rows in both yield an empty string, which the caller treats
             // as already processed. Only when the second table is missing or empty is
             // sRequestQuery taken from the first row of the first table.
@@ -154,7 +153,7 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
             // "<error_code> | <error_description>", for example "E1 | declined".
             if (Convert.ToString(PayObj.status) != "captured")
             {
-                strRespMsg = Convert.ToString(PayObj.error_code) + " " + "|" + " " + PayObj.error_description;
+                strRespMsg = Convert.ToString(PayObj.error_code) + " | " + PayObj.error_description;
                 strStatus = "FAIL";
             }
             else
@@ -163,10 +162,7 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
                 strRespMsg = "Transcation Success";
             }
             FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "Razorpay strRespMsg: " + strRespMsg, "PG");
-            string strResponseQuery = string.Empty;
-            string[] strRequestFields = null;
-            string strRequestQuery = string.Empty;
-            strRequestQuery = GetRazorpayRequest(Convert.ToString(PayObj.order_id));
+            string strRequestQuery = GetRazorpayRequest(Convert.ToString(PayObj.order_id));
             // An empty query means no stored request was found, or both result tables had rows.
             // Nothing is passed on to bank-response processing in that case.
             if (strRequestQuery.Length > 0)
@@ -174,7 +170,7 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
                 // The stored request is pipe-delimited. Indexes up to 15 are read below, so it
                 // must split into at least 16 fields. Fewer fields throw here, the outer catch
                 // takes it, and ProcessBankResponse is never called.
-                strRequestFields = strRequestQuery.Split('|');
+                string[] strRequestFields = strRequestQuery.Split('|');
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "ResponseQuery: " + strRequestQuery, "PG");
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "Order_id: " + PayObj.order_id, "PG");
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "Amount: " + PayObj.amount, "PG");
@@ -208,7 +204,7 @@ public partial class PaymentGateway_ResponseUPIRazorPay : System.Web.UI.Page
                 string strBankId = strRequestFields[6].Trim();
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "BankId: " + strBankId, "PG");
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "Collection: " + Convert.ToString(responseCollection), "PG");
-                strResponseQuery = CommonMethods.ProcessBankResponse("ResultUPIRazorPay.aspx", strBankId, responseCollection, "");
+                string strResponseQuery = CommonMethods.ProcessBankResponse("ResultUPIRazorPay.aspx", strBankId, responseCollection, "");
                 FT.LogWriter.WriteLog("ResponseUPIRazorPay.aspx", "setTransactionResponseParams", "Razorpay response: " + strResponseQuery, "PG");
             }
             else
